@@ -5,6 +5,7 @@ namespace Remocon.Core;
 
 /// <summary>
 /// Message sent from client to server.
+/// クライアントからパソコンへ。Token は一度も送らない
 /// </summary>
 public sealed record ClientMessage(
     RemoconCommand Command,

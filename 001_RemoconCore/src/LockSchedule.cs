@@ -22,6 +22,9 @@ public sealed class LockSchedule : IEquatable<LockSchedule>
         Days = days.ToArray();
     }
 
+    /// <summary>曜日ごとの枠が1つも無ければ、登録していないのと同じにする</summary>
+    public bool IsEmpty => Days.All(d => d is null);
+
     /// <summary>枠のない 7 日</summary>
     public static LockSchedule Empty => new(new LockWindow?[7]);
 

@@ -35,10 +35,11 @@ public static class RemoconRelay
     }
 
     /// <summary>
-    /// Depends on enum declaration order: only commands declared at or before Qrz are allowed, so
+    /// Depends on enum declaration order: only commands declared at or before CancelTimer are
+    /// allowed (pairing needs this connection's sealed keys, so it never passes the relay), so
     /// reordering RemoconCommand changes what passes.
     /// </summary>
-    public static bool IsAllowed(RemoconCommand command) => command <= RemoconCommand.Qrz;
+    public static bool IsAllowed(RemoconCommand command) => command <= RemoconCommand.CancelTimer;
 
     /// <summary>
     /// The relay receives only the SHA-256 hex of the token, never the token itself.
