@@ -80,7 +80,7 @@ internal sealed class RelayLink
         catch (Exception exception)
         {
             Log.Write($"中継の接続を作れませんでした（{client}）: {exception.GetType().Name}: {exception.Message}");
-            ScheduleRetry(RemoconRelay.RetryDelay(RemoconRelay.Failure.Network, failures, null, DateTimeOffset.UtcNow));
+            ScheduleRetry(RemoconRelay.RetryDelay(RemoconRelay.Failure.Unreachable, failures, null, DateTimeOffset.UtcNow));
             return;
         }
         socket = ws;
@@ -389,9 +389,9 @@ internal sealed class RelayLink
         // "replaced" beats a network drop (code 0). Any other code counts as rejected.
         var failure = dailyLimit
             ? RemoconRelay.Failure.DailyLimit
-            : code == 429 ? RemoconRelay.Failure.RateLimited
+            : code == 429 ? RemoconRelay.Failure.ShortLimit
             : replaced ? RemoconRelay.Failure.Replaced
-            : code == 0 ? RemoconRelay.Failure.Network
+            : code == 0 ? RemoconRelay.Failure.Unreachable
             : RemoconRelay.Failure.Rejected;
         // The delay uses the failure count before this failure is added, so the first drop is
         // computed with zero failures.

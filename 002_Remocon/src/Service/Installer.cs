@@ -77,7 +77,7 @@ internal static class Installer
                 : InstalledExe + " が使われているので、入れ替えをやめます");
             // This restarts only a service that StopService actually stopped, so a refused
             // replacement leaves the old setup running as before.
-            if (wasInstalled) Run("sc.exe", $"start {InputService.ServiceName}", quiet: true);
+            if (wasInstalled) Run("sc.exe", $"start {InputService.ServiceName_}", quiet: true);
             // Exit codes are 0 for done, 2 for not elevated, 3 for the exe in use, 4 for failing
             // partway through, and OtherUserRunning (5) for another user's copy.
             return others ? OtherUserRunning : 3;
@@ -122,7 +122,7 @@ internal static class Installer
         // name.
         RemoveFirewallRules();
         Run("netsh.exe", $"advfirewall firewall add rule name=\"{RulePrefix} (TCP-In 番号)\" dir=in action=allow " +
-                         $"protocol=TCP localport={Discovery.Port} remoteip=localsubnet profile=any edge=no");
+                         $"protocol=TCP localport={RemoconServer.Port} remoteip=localsubnet profile=any edge=no");
         Run("netsh.exe", $"advfirewall firewall add rule name=\"{RulePrefix} (TCP-In アプリ)\" dir=in action=allow " +
                          $"protocol=TCP program=\"{InstalledExe}\" remoteip=localsubnet profile=any edge=no");
         // mDNS — the OS's responder (dnscache's svchost)
@@ -146,21 +146,21 @@ internal static class Installer
     {
         // binPath is one token: the exe and its argument; space-after-equals is
         // how sc.exe wants it
-        Run("sc.exe", $"create {InputService.ServiceName} binPath= \"\\\"{InstalledExe}\\\" service\" " +
+        Run("sc.exe", $"create {InputService.ServiceName_} binPath= \"\\\"{InstalledExe}\\\" service\" " +
                       "start= auto obj= LocalSystem DisplayName= \"Remocon 入力の切り替え\"");
-        Run("sc.exe", $"description {InputService.ServiceName} " +
+        Run("sc.exe", $"description {InputService.ServiceName_} " +
                       "\"Remocon の POWER がオフのあいだ、マウスとシステム・メディアのキーを無効にします。止まるとき・アプリが終わったときは必ず元に戻します。\"");
         // 不意に止まったら 2・5・10 秒後に立て直す（1 日で数え直し）
-        Run("sc.exe", $"failure {InputService.ServiceName} reset= 86400 actions= restart/2000/restart/5000/restart/10000");
+        Run("sc.exe", $"failure {InputService.ServiceName_} reset= 86400 actions= restart/2000/restart/5000/restart/10000");
         // With flag 1, the restart actions also apply when the service stops by itself with a
         // nonzero exit code, not only when it crashes.
-        Run("sc.exe", $"failureflag {InputService.ServiceName} 1");
-        Run("sc.exe", $"start {InputService.ServiceName}");
+        Run("sc.exe", $"failureflag {InputService.ServiceName_} 1");
+        Run("sc.exe", $"start {InputService.ServiceName_}");
     }
 
     private static void StopService()
     {
-        Run("sc.exe", $"stop {InputService.ServiceName}", quiet: true);
+        Run("sc.exe", $"stop {InputService.ServiceName_}", quiet: true);
         // Waits up to 40 × 250 ms = 10 s. The loop also ends at once if the service is not
         // registered, because ServiceState is null.
         for (var i = 0; i < 40 && ServiceState() is { } s && s != "STOPPED"; i++) Thread.Sleep(250);
@@ -412,7 +412,7 @@ internal static class Installer
     {
         try
         {
-            using var sc = new ServiceController(InputService.ServiceName);
+            using var sc = new ServiceController(InputService.ServiceName_);
             // Reading Status throws InvalidOperationException when no service has this name.
             _ = sc.Status;
             return true;
@@ -422,10 +422,10 @@ internal static class Installer
 
     private static void RemoveService()
     {
-        Run("sc.exe", $"stop {InputService.ServiceName}", quiet: true);
+        Run("sc.exe", $"stop {InputService.ServiceName_}", quiet: true);
         // Waits only 20 × 250 ms = 5 s before the delete.
         for (var i = 0; i < 20 && ServiceState() is { } s && s != "STOPPED"; i++) Thread.Sleep(250);
-        Run("sc.exe", $"delete {InputService.ServiceName}", quiet: true);
+        Run("sc.exe", $"delete {InputService.ServiceName_}", quiet: true);
     }
 
     /// <summary>サービスの状態（大文字）。登録がなければ null。</summary>
@@ -433,7 +433,7 @@ internal static class Installer
     {
         try
         {
-            using var sc = new ServiceController(InputService.ServiceName);
+            using var sc = new ServiceController(InputService.ServiceName_);
             // For example, Running becomes "RUNNING", which is the form compared with "STOPPED".
             return sc.Status.ToString().ToUpperInvariant();
         }

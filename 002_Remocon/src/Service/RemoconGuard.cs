@@ -117,7 +117,7 @@ internal static partial class RemoconGuard
 
             // 状態が決まるまで 250 ms ごとに読み直す。やめどきは BluetoothCutRule.Decide が決める。
             var deadline = DateTime.UtcNow;
-            // Polls every 250 ms with the time since the loop began; only the AlreadyOn and GiveUp
+            // Polls every 250 ms with the time since the loop began; only the Restore and Nothing
             // decisions leave the loop.
             while (true)
             {
@@ -128,8 +128,8 @@ internal static partial class RemoconGuard
                     _ => null
                 };
                 var action = BluetoothCutRule.Decide(true, state, DateTime.UtcNow - deadline);
-                if (action == BluetoothCutRule.GuardAction.AlreadyOn) break;
-                if (action == BluetoothCutRule.GuardAction.GiveUp)
+                if (action == BluetoothCutRule.GuardAction.Restore) break;
+                if (action == BluetoothCutRule.GuardAction.Nothing)
                 {
                     Log.Write($"係: Bluetooth が {radio.State} なので、入れません");
                     return false;
