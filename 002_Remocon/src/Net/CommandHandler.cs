@@ -42,7 +42,8 @@ internal sealed class CommandHandler
         this.display = display;
         this.mute = mute;
         this.input = input;
-        ticker = new DispatcherTimer(TimeSpan.FromSeconds(1), DispatcherPriority.Normal, (_, _) => Tick(), dispatcher);
+        ticker = new DispatcherTimer(DispatcherPriority.Normal, dispatcher) { Interval = TimeSpan.FromSeconds(1) };
+        ticker.Tick += (_, _) => Tick();
     }
 
     /// <summary>残った状態を読み、POWER オフの続きをやり直し、毎秒の見回りを始める</summary>

@@ -108,8 +108,8 @@ internal sealed class PairingController
         window.Show();
         window.Activate();
         expiry?.Stop();
+        // This constructor starts the timer.
         expiry = new DispatcherTimer(PairingGuard.Lifetime, DispatcherPriority.Normal, (_, _) => Expire(), dispatcher);
-        expiry.Start();
         return null;
     }
 
