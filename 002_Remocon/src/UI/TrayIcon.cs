@@ -99,7 +99,7 @@ internal sealed class TrayIcon : IDisposable
             cbSize = Marshal.SizeOf<Win32.NOTIFYICONDATA>(),
             hWnd = window.Handle,
             uID = IconId,
-            uFlags = Win32.NIF_MESSAGE | Win32.NIF_ICON | Win32.NIF_TIP,
+            uFlags = Win32.NIF_MESSAGE | Win32.NIF_ICON | Win32.NIF_TIP | Win32.NIF_SHOWTIP,
             uCallbackMessage = CallbackMessage,
             hIcon = newIcon,
             // ツールチップの説明文字列
