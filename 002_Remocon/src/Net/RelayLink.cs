@@ -369,8 +369,9 @@ internal sealed class RelayLink
         try
         {
             // Status and headers are read before Abort and Dispose, which come next. Only a
-            // refused upgrade gives a code; a plain network drop leaves it 0.
-            code = (int)ws.HttpStatusCode;
+            // refused upgrade gives a code; a plain network drop, also after a successful upgrade
+            // (101), leaves it 0.
+            code = ws.HttpStatusCode == System.Net.HttpStatusCode.SwitchingProtocols ? 0 : (int)ws.HttpStatusCode;
             // 拒まれた答え（つなぎ直しや日いっぱい）は、閉じるまえに状態と題名を読んでおく。
             dailyLimit = RemoconRelay.IsDailyLimit(code, ws.HttpResponseHeaders);
             retryAfter = ws.HttpResponseHeaders?
