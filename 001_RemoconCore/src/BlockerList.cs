@@ -31,12 +31,12 @@ public sealed class BlockerList
 
     /// <summary>
     /// <paramref name="connection"/> の止めを外す。
-    /// 外したときは (true, 空になったか)、持っていなかったときは (空か, false)
+    /// 外したときは (true, 空になったか)、持っていなかったときは (false, 空か)
     /// </summary>
     public (bool released, bool nowEmpty) Release(object connection)
     {
         var removed = blockers.RemoveAll(b => ReferenceEquals(b.Connection, connection));
-        if (removed == 0) return (blockers.Count == 0, (false));
+        if (removed == 0) return (false, blockers.Count == 0);
         return (true, blockers.Count == 0);
     }
 

@@ -15,6 +15,7 @@ public class ServiceRuleTests
         Assert.Same(b, list.Owner);
         Assert.Equal((true, false), list.Release(a));
         Assert.Equal((true, true), list.Release(b));
+        Assert.Equal((false, true), list.Release(a));
     }
 
     [Fact]
