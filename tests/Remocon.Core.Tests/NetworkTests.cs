@@ -45,9 +45,9 @@ public class NetworkTests
     public void DnsLabelCutsBetweenCharacters()
     {
         Assert.Equal("abあ", DnsLabel.Truncate("abあい", 5));
-        var long_ = new string('あ', 30);
-        Assert.Equal(63, System.Text.Encoding.UTF8.GetByteCount(DnsLabel.Truncate(long_)));
-        Assert.Same(long_, DnsLabel.Truncate(long_, 90));
+        var longName = new string('あ', 30);
+        Assert.Equal(63, System.Text.Encoding.UTF8.GetByteCount(DnsLabel.Truncate(longName)));
+        Assert.Same(longName, DnsLabel.Truncate(longName, 90));
         Assert.Equal(255 - "name".Length - 1, DnsLabel.TxtValue("name", new string('x', 300)).Length);
     }
 }

@@ -421,17 +421,17 @@ internal sealed partial class BonjourAdvertiser : IDisposable
                 && n.NetworkInterfaceType is not (NetworkInterfaceType.Ppp or NetworkInterfaceType.Loopback or NetworkInterfaceType.Tunnel)
                 && !IsVirtual(n)).ToList();
 
-        var all2 = all.Select(n => n.GetIPProperties()).ToList();
+        var allProperties = all.Select(n => n.GetIPProperties()).ToList();
         // ゲートウェイを持つハードウェアのインターフェイスがあれば、それだけに絞る
-        var hardware = all2.Where(HasGateway).Where(p => IsHardware(Index(p))).ToList();
-        if (hardware.Count > 0) all2 = hardware;
-        all2 = all2.OrderBy(p => Index(p) == best ? 0 : 1).ToList();
+        var hardware = allProperties.Where(HasGateway).Where(p => IsHardware(Index(p))).ToList();
+        if (hardware.Count > 0) allProperties = hardware;
+        allProperties = allProperties.OrderBy(p => Index(p) == best ? 0 : 1).ToList();
 
         // 1 回り目：ゲートウェイを持っているもの
         // 2 回り目：すべて
-        var withGateway = all2.Where(HasGateway).ToList();
+        var withGateway = allProperties.Where(HasGateway).ToList();
         // The second pass is only reached when no interface with a gateway yields an address.
-        var passes = new[] { withGateway, all2 };
+        var passes = new[] { withGateway, allProperties };
 
         foreach (var pass in passes)
             foreach (var props in pass)

@@ -26,14 +26,14 @@ internal static class Installer
     /// name, the Apps-list display name and the firewall rule prefix, so changing it orphans
     /// everything an older install put in place.
     /// </summary>
-    private const string RulePrefix = "Remocon";
+    private const string AppName = "Remocon";
     public const int OtherUserRunning = 5;
     public const int ErrorCancelled = 1223;
     private const string UninstallKey = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\Remocon";
 
     /// <summary>入れるところ。%ProgramFiles%\Remocon に exe を一つだけ置く。</summary>
     public static string InstallDirectory =>
-        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), RulePrefix);
+        Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), AppName);
 
     /// <summary>入れた先の exe。</summary>
     public static string InstalledExe => Path.Combine(InstallDirectory, "Remocon.exe");
@@ -121,9 +121,9 @@ internal static class Installer
         // Old rules are deleted first so that a reinstall does not add a second rule with the same
         // name.
         RemoveFirewallRules();
-        Run("netsh.exe", $"advfirewall firewall add rule name=\"{RulePrefix} (TCP-In 番号)\" dir=in action=allow " +
+        Run("netsh.exe", $"advfirewall firewall add rule name=\"{AppName} (TCP-In 番号)\" dir=in action=allow " +
                          $"protocol=TCP localport={RemoconServer.Port} remoteip=localsubnet profile=any edge=no");
-        Run("netsh.exe", $"advfirewall firewall add rule name=\"{RulePrefix} (TCP-In アプリ)\" dir=in action=allow " +
+        Run("netsh.exe", $"advfirewall firewall add rule name=\"{AppName} (TCP-In アプリ)\" dir=in action=allow " +
                          $"protocol=TCP program=\"{InstalledExe}\" remoteip=localsubnet profile=any edge=no");
         // mDNS — the OS's responder (dnscache's svchost)
         Run("netsh.exe", "advfirewall firewall add rule name=\"Remocon (mDNS-In)\" dir=in action=allow " +
@@ -197,7 +197,7 @@ internal static class Installer
             using var run = Registry.CurrentUser.OpenSubKey(
                 @"Software\Microsoft\Windows\CurrentVersion\Run", true);
             // No value means the user never turned on the login item, so it is left alone.
-            if (run?.GetValue(RulePrefix) is not string current) return;
+            if (run?.GetValue(AppName) is not string current) return;
             var want = File.Exists(InstalledExe)
                 ? InstalledExe
                 : Environment.ProcessPath;
@@ -207,7 +207,7 @@ internal static class Installer
             var line = $"\"{want}\" login";
             if (string.Equals(current, line, StringComparison.OrdinalIgnoreCase))
                 return; // already right
-            run.SetValue(RulePrefix, line);
+            run.SetValue(AppName, line);
             Log.Write($"ログイン時に起動を、{want}（login つき）に書き直しました");
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException)
@@ -309,7 +309,7 @@ internal static class Installer
         try
         {
             using var key = Registry.LocalMachine.CreateSubKey(UninstallKey);
-            key.SetValue("DisplayName", RulePrefix);
+            key.SetValue("DisplayName", AppName);
             key.SetValue("DisplayIcon", InstalledExe);
             key.SetValue("UninstallString", $"\"{InstalledExe}\" uninstall");
             key.SetValue("InstallLocation", InstallDirectory);
@@ -346,7 +346,7 @@ internal static class Installer
         {
             using var run = Registry.CurrentUser.OpenSubKey(
                 @"Software\Microsoft\Windows\CurrentVersion\Run", true);
-            run?.DeleteValue(RulePrefix, throwOnMissingValue: false);
+            run?.DeleteValue(AppName, throwOnMissingValue: false);
         }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException or System.Security.SecurityException)
         {
@@ -450,7 +450,7 @@ internal static class Installer
         // Only instances in this session are closed. Other users' sessions are never touched here.
         var session = Process.GetCurrentProcess().SessionId;
 
-        foreach (var process in Process.GetProcessesByName(RulePrefix))
+        foreach (var process in Process.GetProcessesByName(AppName))
         {
             using var _ = process;
             try
@@ -480,7 +480,7 @@ internal static class Installer
         }
 
         // 残った待ち番（keepProcessId や自分を守っている係りは残す）
-        foreach (var process in Process.GetProcessesByName(RulePrefix))
+        foreach (var process in Process.GetProcessesByName(AppName))
         {
             using var _ = process;
             try
@@ -528,9 +528,9 @@ internal static class Installer
     {
         foreach (var name in new[]
                  {
-                     $"{RulePrefix} (TCP-In 番号)",
-                     $"{RulePrefix} (TCP-In アプリ)",
-                     $"{RulePrefix} (mDNS-In)"
+                     $"{AppName} (TCP-In 番号)",
+                     $"{AppName} (TCP-In アプリ)",
+                     $"{AppName} (mDNS-In)"
                  })
             Run("netsh.exe", $"advfirewall firewall delete rule name=\"{name}\"", quiet: true);
     }
@@ -546,7 +546,7 @@ internal static class Installer
             dynamic link = shell.CreateShortcut(ShortcutPath);
             link.TargetPath = InstalledExe;
             link.WorkingDirectory = InstallDirectory;
-            link.Description = RulePrefix;
+            link.Description = AppName;
             link.Save();
         }
         catch (Exception ex)

@@ -116,7 +116,7 @@ internal static partial class RemoconGuard
             }
 
             // 状態が決まるまで 250 ms ごとに読み直す。やめどきは BluetoothCutRule.Decide が決める。
-            var deadline = DateTime.UtcNow;
+            var start = DateTime.UtcNow;
             // Polls every 250 ms with the time since the loop began; only the Restore and Nothing
             // decisions leave the loop.
             while (true)
@@ -127,7 +127,7 @@ internal static partial class RemoconGuard
                     RadioState.Off => false,
                     _ => null
                 };
-                var action = BluetoothCutRule.Decide(true, state, DateTime.UtcNow - deadline);
+                var action = BluetoothCutRule.Decide(true, state, DateTime.UtcNow - start);
                 if (action == BluetoothCutRule.GuardAction.Restore) break;
                 if (action == BluetoothCutRule.GuardAction.Nothing)
                 {

@@ -29,11 +29,11 @@ internal static class TrayIconImage
     {
         // An unknown power state (null) is drawn as off.
         var on = powerOn == true;
-        var a = connected ? 0xFFu : 0x66u;
+        var alpha = connected ? 0xFFu : 0x66u;
         var background = darkTaskbar ? 0xFFFFFFu : 0u;
         // Alpha is 0xFF when connected and 0x66 otherwise. The colour is white on a dark taskbar
         // and black on a light one, so connected on dark gives 0xFFFFFFFF.
-        var paint = a << 24 | background; // 32bitDIB の ARGB
+        var paint = alpha << 24 | background; // 32bitDIB の ARGB
         // Pixels not covered by any cell stay 0, which is fully transparent.
         var pixels = new uint[size * size];
         var scale = size / 16.0;
@@ -67,13 +67,13 @@ internal static class TrayIconImage
             var invisible = new byte[size * size / 8 + size * 2];
             Marshal.Copy(invisible, 0, mask, invisible.Length);
             var colorBitmap = Win32.CreateBitmap(size, size, 1, 32, color);
-            var mask_ = Win32.CreateBitmap(size, size, 1, 1, mask);
-            var info = new Win32.ICONINFO { fIcon = 1, hbmColor = colorBitmap, hbmMask = mask_ };
+            var maskBitmap = Win32.CreateBitmap(size, size, 1, 1, mask);
+            var info = new Win32.ICONINFO { fIcon = 1, hbmColor = colorBitmap, hbmMask = maskBitmap };
             var icon = Win32.CreateIconIndirect(ref info);
             // CreateIconIndirect copies the bitmaps, so they can be deleted here. The returned
             // HICON belongs to the caller.
             Win32.DeleteObject(colorBitmap);
-            Win32.DeleteObject(mask_);
+            Win32.DeleteObject(maskBitmap);
             return icon;
         }
         finally
