@@ -14,7 +14,7 @@ public sealed record ClientMessage(
     string? ClientID = null,
     string? ClientName = null,
     string? Code = null,
-    int Version = 13,
+    int Version = RemoconProtocol.Version,
     string? Proof = null,
     int? Seq = null,
     string? Challenge = null,

@@ -32,12 +32,12 @@ public sealed class PairingGuard
     {
         // While locked, every client is refused.
         if (lockedUntil is { } until && nowUtc < until)
-            return "番号が5回ちがったので、2分たってからやりなおしてください";
+            return RemoconPairingText.LockedOut;
         lockedUntil = null;
         // Another client's unexpired code blocks this one. The same client may restart, which
         // replaces the code and deadline but keeps its misses.
         if (Pending is { } pending && pending.ClientID != clientID && nowUtc < pending.ExpiresUtc)
-            return "ほかの iPhone が登録しています。少したってからやりなおしてください";
+            return RemoconPairingText.OtherClient;
         Pending = (clientID, code, nowUtc + Lifetime);
         return null;
     }
@@ -92,10 +92,10 @@ public sealed class PairingGuard
     /// <summary>結果ごとに見せる文（登録できたときは null）</summary>
     public static string? ErrorText(Outcome outcome) => outcome switch
     {
-        Outcome.Expired      => "登録の時間が過ぎました。もう一度やりなおしてください",
-        Outcome.TooManyMisses => "番号が5回ちがったので、登録をやめました",
-        Outcome.Wrong        => "番号がちがいます",
-        Outcome.OtherClient  => "ほかの iPhone が登録しています。少したってからやりなおしてください",
+        Outcome.Expired      => RemoconPairingText.Expired,
+        Outcome.TooManyMisses => RemoconPairingText.TooManyMisses,
+        Outcome.Wrong        => RemoconPairingText.Wrong,
+        Outcome.OtherClient  => RemoconPairingText.OtherClient,
         _                    => null,
     };
 }

@@ -24,8 +24,8 @@ internal sealed class MessageWindow : IDisposable
             PositionX = -32000,
             PositionY = -32000,
             WindowStyle = unchecked((int)0x80000000), // WS_POPUP
-            // WS_EX_TOOLWINDOW (0x80)。タスクバーに載せない。
-            ExtendedWindowStyle = 0x00000080,
+            // タスクバーに載せない。
+            ExtendedWindowStyle = Win32.WS_EX_TOOLWINDOW,
         };
         source = new HwndSource(parameters);
         source.AddHook(Hook);

@@ -241,7 +241,7 @@ internal sealed class RemoconServer
         session.Start();
         // The hello carries this connection's nonce and pairing public key. Both feed the pairing
         // key derivation.
-        session.Send(new ServerMessage.Hello(session.Nonce, HostIdentity.ID, HostIdentity.DisplayName, "windows", session.PairKey));
+        session.Send(new ServerMessage.Hello(session.Nonce, HostIdentity.ID, HostIdentity.DisplayName, RemoconProtocol.Platform, session.PairKey));
     }
 
     private void ReportConnectionCount()
@@ -272,7 +272,7 @@ internal sealed class RemoconServer
     private async Task Receive(ClientMessage message, ClientSession session)
     {
         // Only protocol version 13 is accepted.
-        if (message.Version != 13)
+        if (message.Version != RemoconProtocol.Version)
         {
             session.Send(new ServerMessage.Error("版が合いません。アプリを最新にしてください"));
             return;
@@ -303,7 +303,7 @@ internal sealed class RemoconServer
             var (auth, clientID) = this.pairing.Authorize(session.Nonce, message);
             if (auth == PairingController.Authorization.Unavailable)
             {
-                session.Send(new ServerMessage.Error("登録を読み込めませんでした。少したってからやりなおしてください"));
+                session.Send(new ServerMessage.Error(RemoconPairingText.Unavailable));
                 return;
             }
             // A sequence number not newer than the last accepted one on this session is refused,

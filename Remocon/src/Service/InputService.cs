@@ -58,11 +58,10 @@ internal sealed class InputService : ServiceBase
     private static TimeSpan UnbiasedNow()
     {
         // 中断を挟まずに数える時間。壁時計 (DateTime.UtcNow) はここでは使えない。
-        ulong value;
         // Both units are 100 ns, so the value maps straight to ticks. For example, 50,000,000 is 5
         // s. Time spent asleep is not counted, so a suspended machine is not taken as a silent
         // app. The fallback is in milliseconds.
-        return Win32.QueryUnbiasedInterruptTime(out value)
+        return Win32.QueryUnbiasedInterruptTime(out var value)
             ? TimeSpan.FromTicks((long)value)
             : TimeSpan.FromMilliseconds(Environment.TickCount64);
     }
@@ -252,7 +251,7 @@ internal sealed class InputService : ServiceBase
             try
             {
                 pipe = NamedPipeServerStreamAcl.Create(
-                    "Remocon.Input",
+                    InputPipe.Name,
                     PipeDirection.InOut,
                     NamedPipeServerStream.MaxAllowedServerInstances,
                     PipeTransmissionMode.Byte,
@@ -315,7 +314,7 @@ internal sealed class InputService : ServiceBase
 
                     switch (line.Trim())
                     {
-                        case "block":
+                        case InputPipe.BlockCommand:
                             {
                                 // The block is keyed by this pipe object, so the same pipe must be
                                 // passed to Release in finally.
@@ -324,7 +323,7 @@ internal sealed class InputService : ServiceBase
                                 break;
                             }
 
-                        case "unblock":
+                        case InputPipe.UnblockCommand:
                             await writer.WriteLineAsync(Release(pipe, "アプリから") ? "ok" : "ignored")
                                 .ConfigureAwait(false);
                             break;

@@ -126,7 +126,7 @@ internal static class Installer
         Run("netsh.exe", $"advfirewall firewall add rule name=\"{AppName} (TCP-In アプリ)\" dir=in action=allow " +
                          $"protocol=TCP program=\"{InstalledExe}\" remoteip=localsubnet profile=any edge=no");
         // mDNS — the OS's responder (dnscache's svchost)
-        Run("netsh.exe", "advfirewall firewall add rule name=\"Remocon (mDNS-In)\" dir=in action=allow " +
+        Run("netsh.exe", $"advfirewall firewall add rule name=\"{AppName} (mDNS-In)\" dir=in action=allow " +
                          "protocol=UDP localport=5353 program=\"%SystemRoot%\\system32\\svchost.exe\" " +
                          "service=dnscache remoteip=localsubnet profile=any edge=no");
 
@@ -446,7 +446,7 @@ internal static class Installer
     /// keepProcessId は閉じない（入れ替え・外しの操作をしている自分）。</summary>
     private static void StopRunningApps(int? keepProcessId = null)
     {
-        var quit = Win32.RegisterWindowMessage("com.tortelio.Remocon.Quit");
+        var quit = Win32.RegisterWindowMessage(MessageWindow.QuitMessageName);
         // Only instances in this session are closed. Other users' sessions are never touched here.
         var session = Process.GetCurrentProcess().SessionId;
 
@@ -512,7 +512,7 @@ internal static class Installer
         nint window = 0;
         // Each call starts after the previous match, so every window with this title is checked,
         // not just the first.
-        while ((window = Win32.FindWindowEx(IntPtr.Zero, window, null, "RemoconMessageWindow")) != 0)
+        while ((window = Win32.FindWindowEx(IntPtr.Zero, window, null, MessageWindow.WindowName)) != 0)
         {
             Win32.GetWindowThreadProcessId(window, out var owner);
             if (owner == processId)

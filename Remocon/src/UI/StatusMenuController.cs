@@ -181,7 +181,7 @@ internal sealed class StatusMenuController : IDisposable
         double width = window.ActualWidth * dpi;
         double height = window.ActualHeight * dpi;
         // 影分の余白を物理で持つ
-        double shadow = 28 * dpi;
+        double shadow = RemoconPanel.ShadowMargin * dpi;
         double gap = 8 * dpi;
 
         Win32.RECT work = info.rcWork;
