@@ -1,6 +1,6 @@
 namespace Remocon.Core;
 
-/// <summary>切るのを止めている接続の一覧（R3-3 集約）</summary>
+/// <summary>切るのを止めている接続の一覧</summary>
 /// <remarks>
 /// 同じ接続は1つだけ持ち、いちばん新しいものを持ち主とする。
 /// <see cref="StaleAfter"/> より古いものは <see cref="ExpireStale"/> で捨てる。

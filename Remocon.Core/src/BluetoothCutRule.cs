@@ -1,12 +1,12 @@
 namespace Remocon.Core;
 
-/// <summary>Bluetooth を切ったあとの確認と、もう一度入れる判断（01-operation-model.md、§ 5.3）</summary>
+/// <summary>Bluetooth を切ったあとの確認と、もう一度入れる判断</summary>
 public static class BluetoothCutRule
 {
     /// <summary>切ったあと、入っていてもまだ切れていないとみなす時間</summary>
     public static readonly TimeSpan CutGrace = TimeSpan.FromSeconds(5.5);
 
-    /// <summary>切ったあとの確認を待つ時間（§ 5.3）</summary>
+    /// <summary>切ったあとの確認を待つ時間</summary>
     public static readonly TimeSpan GuardWait = TimeSpan.FromSeconds(6);
 
     /// <summary>確認で下す判断</summary>

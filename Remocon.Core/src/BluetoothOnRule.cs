@@ -1,6 +1,6 @@
 namespace Remocon.Core;
 
-/// <summary>Bluetooth を入れたあと、入ったことを確かめる長さ（R3-3 集約）</summary>
+/// <summary>Bluetooth を入れたあと、入ったことを確かめる長さ</summary>
 public static class BluetoothOnRule
 {
     /// <summary>

@@ -1,7 +1,7 @@
 namespace Remocon.Core;
 
 /// <summary>
-/// ディスプレイの電気の状態の読み方（哲学 = 01-operation-model.md、責任と所有 = 02-architecture.md § 4.1.1）
+/// ディスプレイの電気の状態の読み方
 /// </summary>
 /// <remarks>
 /// 読めるときは届いた値をそのまま使い、読めないときは電源が切れていなければ入っているとみなす。

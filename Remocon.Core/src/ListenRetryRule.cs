@@ -1,6 +1,6 @@
 namespace Remocon.Core;
 
-/// <summary>入口が開けなかったときに、もう一度試す時間（R8）</summary>
+/// <summary>入口が開けなかったときに、もう一度試す時間</summary>
 /// <remarks>段を踏んで待つ時間を長くする。</remarks>
 public static class ListenRetryRule
 {

@@ -5,7 +5,7 @@ namespace Remocon.Core;
 public readonly record struct LocalSubnet(byte[] Address, int PrefixLength);
 
 /// <summary>
-/// 接続元がローカルネットワークにあるかの判定（責務と所有 = 02-architecture.md § 4.1.1）
+/// 接続元がローカルネットワークにあるかの判定
 /// </summary>
 public static class LocalNetworkRule
 {

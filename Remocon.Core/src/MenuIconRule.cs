@@ -1,6 +1,6 @@
 namespace Remocon.Core;
 
-/// <summary>メニュー右上の稲妻アイコンの条件（01-operation-model.md「いまどの状態でも見える信号」）</summary>
+/// <summary>メニュー右上の稲妻アイコンの条件</summary>
 public static class MenuIconRule
 {
     /// <summary>

@@ -3,8 +3,7 @@ using System.Diagnostics;
 namespace Remocon.Core;
 
 /// <summary>
-/// 通知で届かない値を、決まった間だけ読み直す（01-operation-model.md、R3-3 集約、
-/// 責任と所有 = 02-architecture.md § 4.1.1）
+/// 通知で届かない値を、決まった間だけ読み直す
 /// </summary>
 public static class PollRule
 {
