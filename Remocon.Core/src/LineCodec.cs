@@ -100,9 +100,9 @@ public static class LineCodec
                 break;
 
             case ServerMessage.Error error:
-                if (error.HostID is { } hostID2) w.WriteString("hostID", hostID2);
+                if (error.HostID is { } errorHostID) w.WriteString("hostID", errorHostID);
                 w.WriteString("message", error.Message);
-                if (error.Name is { } name2) w.WriteString("name", name2);
+                if (error.Name is { } errorName) w.WriteString("name", errorName);
                 w.WriteString("type", "error");
                 break;
         }

@@ -350,10 +350,10 @@ internal sealed class RemoconServer
                     // 登録し直したら、結びと認証を解いて始めからやり直させる。
                     session.ResetProofBinding();
                     Deauthenticate(session);
-                    var sealed_ = session.SealPaired(paired.Token);
+                    var sealedToken = session.SealPaired(paired.Token);
                     // The token goes out only sealed, with the plain Token emptied. Without a
                     // stored pairing key an error goes out instead.
-                    response = sealed_ is null ? new ServerMessage.Error("読めない指示です") : paired with { Token = "", Sealed = sealed_ };
+                    response = sealedToken is null ? new ServerMessage.Error("読めない指示です") : paired with { Token = "", Sealed = sealedToken };
                 }
                 session.Send(response);
             }
